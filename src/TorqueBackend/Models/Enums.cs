@@ -7,7 +7,9 @@ namespace TorqueBackend.Models
     {
         idle,
         on,
-        off
+        off,
+        No_Maneuver,
+        Maneuver
     }
 
     public enum RouteType

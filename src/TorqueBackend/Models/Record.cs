@@ -21,7 +21,7 @@ namespace TorqueBackend.Models
         public double Lng { get; set; }
 
         [ForeignKey("Gps_Id")]
-        public GPSDevice GPSDevice { get; set; }
+        public GPSDevice? GPSDevice { get; set; }
 
         /// <summary>
         /// Set to 0 when the record is marked off.
@@ -48,7 +48,7 @@ namespace TorqueBackend.Models
         public bool In_Area { get; set; }
 
         [ForeignKey("Route_Id")]
-        public VTRoute VTRoute { get; set; }
+        public VTRoute? VTRoute { get; set; }
 
         public double? From_Route { get; set; }
 

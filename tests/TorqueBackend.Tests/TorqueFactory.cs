@@ -1,9 +1,14 @@
+using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
+using TorqueBackend.Data;
+using TorqueBackend.Models;
 using TorqueBackend.Services;
 
-// Satu host dan satu database untuk semua test, berurutan.
+// Satu database untuk semua test, berurutan.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TorqueBackend.Tests;
@@ -21,4 +26,37 @@ public class TorqueFactory : WebApplicationFactory<Program>
     }
 
     public static string NewId() => "T" + Guid.NewGuid().ToString("N")[..9];
+
+    /// <summary>A device posted through api/createDevice, with route R1 of stubs/routes.json in place.</summary>
+    public async Task<string> NewDevice()
+    {
+        using (var scope = Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            if (!await db.VTRoutes.AnyAsync(r => r.Route_Id == "R1"))
+            {
+                db.VTRoutes.Add(new VTRoute { Route_Id = "R1", Route_Name = "Jalan Utama", Route_Type = RouteType.road, Buffer = 50, Geo_Type = GeoType.polyline });
+                await db.SaveChangesAsync();
+            }
+        }
+        var gpsId = NewId();
+        (await CreateClient().PostAsJsonAsync("/api/createDevice", new { gps_id = gpsId, nopol = "B1234XY", kode = "K1" })).EnsureSuccessStatusCode();
+        return gpsId;
+    }
+
+    public async Task<WebSocket> OpenSocket() =>
+        await Server.CreateWebSocketClient().ConnectAsync(new Uri("ws://localhost/ws"), CancellationToken.None);
+
+    /// <summary>The next broadcast on the socket whose gps_id is the given one.</summary>
+    public static async Task<JsonElement> Receive(WebSocket socket, string gpsId)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        while (true)
+        {
+            var buffer = new byte[64 * 1024];
+            var result = await socket.ReceiveAsync(buffer, timeout.Token);
+            var message = JsonDocument.Parse(buffer.AsMemory(0, result.Count)).RootElement;
+            if (message.GetProperty("gps_id").GetString() == gpsId) return message;
+        }
+    }
 }

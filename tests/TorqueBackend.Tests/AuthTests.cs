@@ -1,11 +1,4 @@
-using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Text.Json;
-using Microsoft.Extensions.DependencyInjection;
-using TorqueBackend.Data;
-using TorqueBackend.Models;
-using Record = TorqueBackend.Models.Record;
 
 namespace TorqueBackend.Tests;
 

@@ -1,11 +1,5 @@
-using System.Net.Http.Json;
 using System.Net.WebSockets;
-using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
-using TorqueBackend.Data;
-using TorqueBackend.Models;
 using TorqueBackend.Services;
 
 // Satu database untuk semua test, berurutan.

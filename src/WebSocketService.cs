@@ -19,12 +19,19 @@ public static class WebSocketService
         {
             if (socket.State == WebSocketState.Open)
             {
-                await socket.SendAsync(
-                    new ArraySegment<byte>(bytes),
-                    WebSocketMessageType.Text,
-                    true,
-                    CancellationToken.None
-                );
+                try
+                {
+                    await socket.SendAsync(
+                        new ArraySegment<byte>(bytes),
+                        WebSocketMessageType.Text,
+                        true,
+                        CancellationToken.None
+                    );
+                }
+                catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException)
+                {
+                    // socket tertutup setelah dicek: lewati, client lain tetap dikirimi
+                }
             }
         }
     }

@@ -1,31 +1,12 @@
-using System.Net.Http.Headers;
-
 namespace TorqueBackend.Tests;
 
 public class AuthTests : IClassFixture<TorqueFactory>
 {
     private readonly TorqueFactory _factory;
-    private readonly string _email = TorqueFactory.NewId() + "@torque.test";
     private readonly DateTime _now = DateTime.UtcNow.AddHours(7);
-
-    public AuthTests(TorqueFactory factory)
-    {
-        _factory = factory;
-        using var scope = factory.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-        db.Users.Add(new User { User_Id = TorqueFactory.NewId(), Email = _email, Username = "operator", Password = BCrypt.Net.BCrypt.HashPassword("rahasia"), Role = UserRole.admin });
-        db.SaveChanges();
-    }
+    public AuthTests(TorqueFactory factory) { _factory = factory; }
 
     private Task<HttpResponseMessage> Login(object body) => _factory.CreateClient().PostAsJsonAsync("/api/login", body);
-
-    private async Task<HttpClient> AuthorizedClient()
-    {
-        var token = (await (await Login(new { email = _email, password = "rahasia" })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
-        var client = _factory.CreateClient();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return client;
-    }
 
     private async Task AddRecords(string gpsId, params (DateTime timestamp, float speed)[] records)
     {
@@ -41,7 +22,7 @@ public class AuthTests : IClassFixture<TorqueFactory>
     {
         Assert.Equal(HttpStatusCode.Unauthorized, (await _factory.CreateClient().PostAsync("/api/getDevice", null)).StatusCode);
 
-        var res = await (await AuthorizedClient()).PostAsync("/api/getDevice", null);
+        var res = await (await _factory.AuthorizedClient()).PostAsync("/api/getDevice", null);
 
         Assert.Equal(HttpStatusCode.OK, res.StatusCode);
         Assert.Equal(JsonValueKind.Array, (await res.Content.ReadFromJsonAsync<JsonElement>()).ValueKind);
@@ -50,8 +31,9 @@ public class AuthTests : IClassFixture<TorqueFactory>
     [Fact]
     public async Task Login_WrongPasswordIs401_MissingPasswordIs400()
     {
-        Assert.Equal(HttpStatusCode.Unauthorized, (await Login(new { email = _email, password = "salah" })).StatusCode);
-        Assert.Equal(HttpStatusCode.BadRequest, (await Login(new { email = _email })).StatusCode);
+        await _factory.AuthorizedClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Login(new { email = _factory.Email, password = "salah" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Login(new { email = _factory.Email })).StatusCode);
     }
 
     [Fact]
@@ -59,7 +41,7 @@ public class AuthTests : IClassFixture<TorqueFactory>
     {
         var gpsId = await _factory.NewDevice();
         await AddRecords(gpsId, (_now, 7), (_now.AddDays(-1), 3));
-        var client = await AuthorizedClient();
+        var client = await _factory.AuthorizedClient();
 
         var res = await client.PostAsJsonAsync("/api/getRecords", new { timestamp = _now.ToString("yyyy-MM-dd"), gps_id = gpsId });
 
@@ -75,7 +57,7 @@ public class AuthTests : IClassFixture<TorqueFactory>
         var gpsId = await _factory.NewDevice();
         await AddRecords(gpsId, (_now.AddMinutes(-2), 5), (_now, 8));
 
-        var res = await (await AuthorizedClient()).PostAsync("/api/getLastRecord", null);
+        var res = await (await _factory.AuthorizedClient()).PostAsync("/api/getLastRecord", null);
 
         var device = (await res.Content.ReadFromJsonAsync<JsonElement>()).EnumerateArray().Single(d => d.GetProperty("gps_id").GetString() == gpsId);
         var last = device.GetProperty("last_record");

@@ -1,3 +1,4 @@
+using System.Net.Http.Headers;
 using System.Net.WebSockets;
 using Microsoft.AspNetCore.Mvc.Testing;
 using TorqueBackend.Services;
@@ -21,6 +22,29 @@ public class TorqueFactory : WebApplicationFactory<Program>
 
     public static string NewId() => "T" + Guid.NewGuid().ToString("N")[..9];
 
+    /// <summary>Email of a user row with password "rahasia", added by the first AuthorizedClient call.</summary>
+    public readonly string Email = NewId() + "@torque.test";
+    private string? _token;
+
+    /// <summary>A client with the JWT that api/login gives that user.</summary>
+    public async Task<HttpClient> AuthorizedClient()
+    {
+        if (_token == null)
+        {
+            using (var scope = Services.CreateScope())
+            {
+                var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+                db.Users.Add(new User { User_Id = NewId(), Email = Email, Username = "operator", Password = BCrypt.Net.BCrypt.HashPassword("rahasia"), Role = UserRole.admin });
+                await db.SaveChangesAsync();
+            }
+            var res = await CreateClient().PostAsJsonAsync("/api/login", new { email = Email, password = "rahasia" });
+            _token = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
+        }
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _token);
+        return client;
+    }
+
     /// <summary>A device posted through api/createDevice, with route R1 of stubs/routes.json in place.</summary>
     public async Task<string> NewDevice()
     {
@@ -34,7 +58,7 @@ public class TorqueFactory : WebApplicationFactory<Program>
             }
         }
         var gpsId = NewId();
-        (await CreateClient().PostAsJsonAsync("/api/createDevice", new { gps_id = gpsId, nopol = "B1234XY", kode = "K1" })).EnsureSuccessStatusCode();
+        (await (await AuthorizedClient()).PostAsJsonAsync("/api/createDevice", new { gps_id = gpsId, nopol = "B1234XY", kode = "K1" })).EnsureSuccessStatusCode();
         return gpsId;
     }
 

@@ -1,3 +1,6 @@
+using System.Net.WebSockets;
+using TorqueBackend.Services;
+
 namespace TorqueBackend.Tests;
 
 public class TrackerTests : IClassFixture<TorqueFactory>
@@ -15,10 +18,12 @@ public class TrackerTests : IClassFixture<TorqueFactory>
     }
 
     [Fact]
-    public async Task CreateDevice_StoresDevice_AndRefusesEmptyGpsId()
+    public async Task CreateDevice_StoresDevice_AndRefusesEmptyGpsIdAndNoToken()
     {
-        var client = _factory.CreateClient();
+        var client = await _factory.AuthorizedClient();
         var gpsId = TorqueFactory.NewId();
+        var anonymous = await _factory.CreateClient().PostAsJsonAsync("/api/createDevice", new { gps_id = gpsId, nopol = "B1234XY", kode = "K1" });
+        Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
 
         var res = await client.PostAsJsonAsync("/api/createDevice", new { gps_id = gpsId, nopol = "B1234XY", kode = "K1" });
 
@@ -30,12 +35,16 @@ public class TrackerTests : IClassFixture<TorqueFactory>
     }
 
     [Fact]
-    public async Task Store_NearRoute_IsInArea_AndBroadcastToSocket()
+    public async Task Store_NearRoute_IsInArea_AndBroadcastToSocket_PastABrokenOne()
     {
         var gpsId = await _factory.NewDevice();
+        // masih Open, tapi koneksinya sudah putus: pengiriman ke sana gagal
+        var broken = WebSocket.CreateFromStream(new MemoryStream(new byte[0]), true, null, Timeout.InfiniteTimeSpan);
+        WebSocketService.Clients.Add(broken);
         using var socket = await _factory.OpenSocket();
 
         var record = await Store(gpsId, -6.2003, 106.8250, 10);
+        WebSocketService.Clients.Remove(broken);
 
         Assert.True(record.In_Area);
         Assert.Equal("R1", record.Route_Id);
@@ -86,5 +95,22 @@ public class TrackerTests : IClassFixture<TorqueFactory>
             Assert.Equal((GpsStatus.off, 0f), (off.Status!.Value, off.Speed!.Value));
             Assert.Equal(GpsStatus.Maneuver, (await records.SingleAsync(r => r.Gps_Id == fresh)).Status);
         }
+    }
+
+    [Fact]
+    public async Task CronService_KeepsRunningAfterACheckFails()
+    {
+        // database yang tidak bisa dihubungi
+        var services = new ServiceCollection().AddLogging().AddScoped<GpsStatusService>()
+            .AddDbContext<AppDbContext>(o => o.UseMySql("Server=127.0.0.1;Port=1;Database=torque;User=torque", ServerVersion.Parse("10.11.0-mariadb")))
+            .BuildServiceProvider();
+        var cron = ActivatorUtilities.CreateInstance<CronService>(services);
+        await cron.StartAsync(CancellationToken.None);
+
+        // pengecekan pertama jalan di awal menit berikutnya
+        await Task.Delay(TimeSpan.FromSeconds(65 - DateTime.Now.Second));
+
+        Assert.False(cron.ExecuteTask!.IsCompleted);
+        await cron.StopAsync(CancellationToken.None);
     }
 }

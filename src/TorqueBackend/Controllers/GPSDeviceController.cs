@@ -26,6 +26,7 @@ namespace TorqueBackend.Controllers
             return Ok(gpsDevice);
         }
 
+        [Authorize]
         [HttpPost("createDevice")]
         public async Task<IActionResult> CreateDevice([FromBody] GPSDevice gpsDevice)
         {

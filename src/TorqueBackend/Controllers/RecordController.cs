@@ -26,15 +26,21 @@ namespace TorqueBackend.Controllers
             if (record.Speed != null) record.Status = record.Speed < 2 ? GpsStatus.No_Maneuver : GpsStatus.Maneuver;
             using var client = new HttpClient();
             var url = $"http://127.0.0.1:1317/check?coord={record.Lat},{record.Lng}";
-            var responseJson = await client.GetStringAsync(url);
-
-
-            var result = System.Text.Json.JsonSerializer.Deserialize<PythonCheckResult>(responseJson);
+            PythonCheckResult? result = null;
+            try
+            {
+                var responseJson = await client.GetStringAsync(url);
+                result = System.Text.Json.JsonSerializer.Deserialize<PythonCheckResult>(responseJson);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+            {
+                // layanan cek area mati atau lambat: record tetap disimpan tanpa data area
+            }
 
             if (result != null)
             {
                 record.In_Area = result.In_Area;
-                record.Route_Id = result.Route_Id ?? "";
+                record.Route_Id = result.Route_Id;
                 record.From_Route = result.Distance_M;
             }
 
@@ -89,8 +95,9 @@ namespace TorqueBackend.Controllers
             if (!json.TryGetProperty("timestamp", out var dateProp) || !json.TryGetProperty("gps_id", out var gpsProp))
                 return BadRequest("Input harus punya 'timestamp' dan 'gps_id'");
 
-            var date = DateTime.Parse(dateProp.GetString() ?? "");
-            var gpsId = gpsProp.GetString() ?? "";
+            if (dateProp.ValueKind != JsonValueKind.String || gpsProp.ValueKind != JsonValueKind.String || !DateTime.TryParse(dateProp.GetString(), out var date))
+                return BadRequest("'timestamp' harus tanggal dan 'gps_id' harus teks");
+            var gpsId = gpsProp.GetString()!;
 
             var start = date.Date;
             var end = date.Date.AddDays(1).AddTicks(-1);

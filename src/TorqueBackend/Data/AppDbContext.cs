@@ -43,13 +43,13 @@ namespace TorqueBackend.Data
                     .HasForeignKey(r => r.Gps_Id)     // FK di Record.Gps_Id
                     .HasPrincipalKey(g => g.Gps_Id);  // Pakai kolom unik di GPSDevice
 
-            // Same pattern using Route_Id; an empty Route_Id needs a matching route row or the
-            // foreign key fails.
+            // Same pattern using Route_Id; a record whose point is on no route keeps Route_Id null.
             modelBuilder.Entity<Record>()
                     .HasOne(r => r.VTRoute)           // Record punya 1 VTRoute
                     .WithMany(g => g.Records)         // VTRoute punya banyak Records
                     .HasForeignKey(r => r.Route_Id)   // FK di Record.Route_Id
-                    .HasPrincipalKey(g => g.Route_Id); // Pakai kolom unik di VTRoute
+                    .HasPrincipalKey(g => g.Route_Id) // Pakai kolom unik di VTRoute
+                    .OnDelete(DeleteBehavior.Cascade);
 
              // A principal key has to be unique, so these indexes support the two relations above.
              modelBuilder.Entity<GPSDevice>()

@@ -43,7 +43,7 @@ namespace TorqueBackend.Models
         public float? Temperature { get; set; }
 
         [MaxLength(10)]
-        public string Route_Id { get; set; } = "";
+        public string? Route_Id { get; set; }
 
         public bool In_Area { get; set; }
 

@@ -33,10 +33,18 @@ public class CronService : BackgroundService
         {
             // A new scope per run gives each check its own DbContext, so tracked entities do not
             // carry over.
-            using (var scope = _services.CreateScope())
+            try
             {
-                var gpsStatusService = scope.ServiceProvider.GetRequiredService<GpsStatusService>();
-                await gpsStatusService.UpdateStatusIfInactive();
+                using (var scope = _services.CreateScope())
+                {
+                    var gpsStatusService = scope.ServiceProvider.GetRequiredService<GpsStatusService>();
+                    await gpsStatusService.UpdateStatusIfInactive();
+                }
+            }
+            catch (Exception ex)
+            {
+                // satu pengecekan gagal (mis. database putus sebentar): dicoba lagi menit berikutnya
+                _logger.LogError(ex, "Pengecekan status GPS gagal");
             }
 
             // tunggu 1 menit berikutnya

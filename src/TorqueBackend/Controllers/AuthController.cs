@@ -20,8 +20,9 @@ namespace TorqueBackend.Controllers
         [HttpPost("login")]
         public async Task<IActionResult> Login([FromBody] JsonElement json)
         {
-            if (!json.TryGetProperty("email", out var emailProp) || !json.TryGetProperty("password", out var passwordProp))
-                return BadRequest("Input harus punya 'email' dan 'password'");
+            if (!json.TryGetProperty("email", out var emailProp) || !json.TryGetProperty("password", out var passwordProp)
+                || emailProp.ValueKind != JsonValueKind.String || passwordProp.ValueKind != JsonValueKind.String)
+                return BadRequest("Input harus punya 'email' dan 'password' berupa teks");
 
             var email = emailProp.GetString() ?? "";
             var user = await _db.Users.FirstOrDefaultAsync(u => u.Email == email);

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using TorqueBackend.Data;
+using TorqueBackend.Models;
 
 /// <summary>
 /// Marks a tracker's newest record off with zero speed once it is five minutes stale, and pushes
@@ -40,9 +41,9 @@ public class GpsStatusService
 
             // Records already off are neither rewritten nor broadcast again, so each silence is
             // announced once.
-            if (lastRecord.Status != TorqueBackend.Models.GpsStatus.off)
+            if (lastRecord.Status != GpsStatus.off)
             {
-                lastRecord.Status = TorqueBackend.Models.GpsStatus.off;
+                lastRecord.Status = GpsStatus.off;
                 lastRecord.Speed = 0;
 
                 // The change is only tracked here; nothing reaches the database until

@@ -30,7 +30,7 @@ namespace TorqueBackend.Controllers
             try
             {
                 var responseJson = await client.GetStringAsync(url);
-                result = System.Text.Json.JsonSerializer.Deserialize<PythonCheckResult>(responseJson);
+                result = JsonSerializer.Deserialize<PythonCheckResult>(responseJson);
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
             {

@@ -22,8 +22,8 @@ namespace TorqueBackend.Controllers
         [HttpPost("getDevice")]
         public async Task<IActionResult> GetDevice()
         {
-            var gpsDevice = await _db.GPSDevices.ToListAsync();
-            return Ok(gpsDevice);
+            var gpsDevices = await _db.GPSDevices.ToListAsync();
+            return Ok(gpsDevices);
         }
 
         [Authorize]

@@ -90,7 +90,7 @@ namespace TorqueBackend.Controllers
 
         [Authorize]
         [HttpPost("getRecords")]
-        public async Task<IActionResult> GetRecord([FromBody] JsonElement json)
+        public async Task<IActionResult> GetRecords([FromBody] JsonElement json)
         {
             if (!json.TryGetProperty("timestamp", out var dateProp) || !json.TryGetProperty("gps_id", out var gpsProp))
                 return BadRequest("Input harus punya 'timestamp' dan 'gps_id'");
